@@ -78,10 +78,12 @@ public static class AppTitleBar
         {
             // Handler is null until the button has a native WinUI element, and a click then does
             // nothing.
+#if WINDOWS
             if (button.Handler?.PlatformView is Microsoft.UI.Xaml.FrameworkElement element)
             {
                 element.ContextFlyout?.ShowAt(element);
             }
+#endif
         };
 
         return button;
