@@ -44,7 +44,6 @@ public sealed class HeadlessHost : IDisposable
             page = (MainPage)window.Page!;
             Attach(page, new HostPageHandler(), context);
             PrintWindow();
-            return 0;
         }).Wait();
         Settle(Task.CompletedTask);
         ui.Invoke(PrintPage).Wait();
@@ -177,18 +176,16 @@ public sealed class HeadlessHost : IDisposable
         }
     }
 
-    private int PrintWindow()
+    private void PrintWindow()
     {
         Print($"window: \"{window.Title}\" {window.Width}x{window.Height}, minimum {window.MinimumWidth}x{window.MinimumHeight}, maximum {window.MaximumWidth}x{window.MaximumHeight}");
         foreach (var menu in MenuButtons())
         {
             Print($"menu {menu.Text}: {string.Join(", ", MenuItems(menu).Select(item => item.Text))}");
         }
-
-        return 0;
     }
 
-    private int PrintPage()
+    private void PrintPage()
     {
         Print($"summary: {page.FindByName<Label>("SummaryLabel").Text}");
         foreach (var entry in page.GetVisualTreeDescendants().OfType<Entry>())
@@ -204,8 +201,6 @@ public sealed class HeadlessHost : IDisposable
             var buttons = row.OfType<Button>().Select(button => $"[{button.Text}{(button.IsEnabled ? string.Empty : " (disabled)")}]");
             Print($"row {number}: {string.Join(" | ", labels)} {string.Join(" ", buttons)}");
         }
-
-        return 0;
     }
 
     private void Print(string line)

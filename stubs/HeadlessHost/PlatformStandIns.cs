@@ -46,13 +46,19 @@ internal sealed class UiThread : SynchronizationContext, IDispatcher, IDispatche
         return completion.Task;
     }
 
+    public Task Invoke(Action work) => Invoke(() => { work(); return true; });
+
     public bool Dispatch(Action action)
     {
-        // Work that arrives once the host has stopped is dropped, as a closed app's would be.
-        if (queue.IsAddingCompleted) return false;
         Interlocked.Increment(ref pending);
         try { queue.Add(action); }
-        catch (InvalidOperationException) { return false; }
+        catch (InvalidOperationException)
+        {
+            // Work that arrives once the host has stopped is dropped, as a closed app's would be.
+            Interlocked.Decrement(ref pending);
+            return false;
+        }
+
         return true;
     }
 
@@ -75,7 +81,7 @@ internal sealed class UiThread : SynchronizationContext, IDispatcher, IDispatche
 
     public override void Send(SendOrPostCallback callback, object? state)
     {
-        if (IsDispatchRequired) Invoke(() => { callback(state); return 0; }).Wait();
+        if (IsDispatchRequired) Invoke(() => callback(state)).Wait();
         else callback(state);
     }
 
