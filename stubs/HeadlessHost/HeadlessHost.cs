@@ -155,6 +155,8 @@ public sealed class HeadlessHost : IDisposable
     private void CloseWindow(IWindow closing)
     {
         closing.Destroying();
+        // The closed window lets go of its page, so the page gets Unloaded as on the desktop.
+        ((Window)closing).Page = null;
         closed = true;
     }
 
