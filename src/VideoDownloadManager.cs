@@ -62,7 +62,9 @@ public sealed class VideoDownloadManager : IDisposable
 
     public void CancelAll()
     {
-        foreach (var cancellation in cancellations.Values) cancellation.Cancel();
+        // Cancel passes over a job whose completion disposed its source meanwhile, so the rest are
+        // still cancelled.
+        foreach (var jobId in cancellations.Keys) Cancel(jobId);
     }
 
     public bool Cancel(Guid jobId)

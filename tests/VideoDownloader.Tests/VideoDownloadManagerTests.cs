@@ -44,5 +44,32 @@ public class VideoDownloadManagerTests
 
         Assert.Equal((VideoDownloadState.Failed, "No such video."), (failed.State, failed.Status));
         Assert.Equal((VideoDownloadState.Completed, 1.0), (done.State, done.Progress));
-        Assert.Equal((0, 1, 1), (manager.ActiveCount, manager.CompletedCount, manager.FailedCount));    }
+        Assert.Equal((0, 1, 1), (manager.ActiveCount, manager.CompletedCount, manager.FailedCount));
+    }
+
+    /// <summary>Every job waits on one gate that the first cancellation opens.</summary>
+    private sealed class SharedGateEngine : IVideoDownloadEngine
+    {
+        private readonly TaskCompletionSource gate = new();
+
+        public async Task DownloadAsync(Uri url, DirectoryInfo outputDirectory, FileInfo logFile, IProgress<VideoDownloadProgress> progress, CancellationToken cancellationToken)
+        {
+            using (cancellationToken.Register(() => gate.TrySetResult())) await gate.Task;
+        }
+    }
+
+    [Fact]
+    public async Task CancelAllGoesOnPastAJobThatEndsWhileItRuns()
+    {
+        // No synchronization context, so a job that the first cancel ends completes inline.
+        await Task.Run(async () =>
+        {
+            using var manager = new VideoDownloadManager(new SharedGateEngine());
+            Assert.True(manager.TryStart(new Uri("http://a.example/one"), folder, out _));
+            Assert.True(manager.TryStart(new Uri("http://a.example/two"), folder, out _));
+            manager.CancelAll();
+            await manager.WhenIdleAsync();
+            Assert.Equal(0, manager.ActiveCount);
+        });
+    }
 }
